@@ -1,4 +1,3 @@
-using PRIRATIX.Modular.Common;
 using MongoDB.Bson;
 using MongoDB.Driver;
 using NLog;

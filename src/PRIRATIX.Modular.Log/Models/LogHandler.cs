@@ -1,0 +1,4 @@
+namespace PRIRATIX.Modular.Log
+{
+    public delegate void LogHandler(LogInfo info);
+}
