@@ -34,7 +34,6 @@ namespace PRIRATIX.Modular.Log
             StackTrace stackTrace = new StackTrace(_layer, true);
             MethodBase method = stackTrace.GetFrame(0).GetMethod();
             string name = method.DeclaringType.Assembly.GetName().Name;
-            name = "[" + name;
             _appName = name;
             _infoEnable = true;
             _debugEnable = true;
@@ -99,7 +98,7 @@ namespace PRIRATIX.Modular.Log
                 tRegular.IsBackground = true;
                 tRegular.Start();
 
-                _plcDir = Path.Combine(_dbDir, _appName + "_PLC");
+                _plcDir = Path.Combine(Path.GetDirectoryName(_dbDir), _appName + "_PLC");
                 if (!Directory.Exists(_plcDir)) Directory.CreateDirectory(_plcDir);
             }
             catch (Exception ex)

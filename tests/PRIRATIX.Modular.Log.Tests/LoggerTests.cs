@@ -149,5 +149,28 @@ namespace PRIRATIX.Modular.Log.Tests
             Assert.Null(logger.Query<dynamic>(Db, "[Demo.Missing]", new DynamicParameters(), 1, 10));
             Assert.Equal(1, Read<int>("SELECT COUNT(1) FROM [Demo.Error]"));
         }
+            [Fact]
+        public void DefaultLoggerStartsAgainOnItsOwnDatabase()
+        {
+            var cwd = Directory.GetCurrentDirectory();
+            Directory.CreateDirectory(Path.Combine(_dir, "D:"));
+            Directory.SetCurrentDirectory(_dir);
+            try
+            {
+                new Logger();
+                var logger = new Logger();
+                logger.Info("second start");
+                Assert.NotNull(logger.InitPlcLog("dev1", new List<string> { "a" }));
+                Assert.Single(logger.GetLog("dev1").Where(x => x.flag == 1));
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(cwd);
+            }
+            using (var connection = new SQLiteConnection("Data Source=" + Path.Combine(_dir, "D:", "WCS.LogDB")))
+            {
+                Assert.Equal("second start", connection.ExecuteScalar<string>("SELECT logContent FROM [PRIRATIX.Modular.Log.Tests.Info]"));
+            }
+        }
     }
 }
