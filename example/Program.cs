@@ -14,7 +14,7 @@ namespace PRIRATIX.Modular.Log.Example
         {
             log4net.Config.BasicConfigurator.Configure(log4net.LogManager.GetRepository(typeof(Logger).Assembly));
             var config = new LoggingConfiguration();
-            config.AddRuleForAllLevels(new ConsoleTarget { Layout = "NLog ${level} ${event-properties:TITLE} ${event-properties:MESSAGE}" });
+            config.AddRuleForAllLevels(new ConsoleTarget { Layout = "NLog ${level} ${event-properties:TITLE} ${event-properties:MESSAGE:whenEmpty=${message}}" });
             NLog.LogManager.Configuration = config;
 
             var dbPath = Path.GetFullPath(args.Length > 0 ? args[0] : "example.db");
@@ -43,7 +43,7 @@ namespace PRIRATIX.Modular.Log.Example
                 Console.WriteLine($"  {row.logTime} {row.logicTitle} {row.logContent}");
             }
 
-            ILogger nlogger = new NLogger("example", 7, "DEBUG,INFO");
+            ILogger nlogger = args.Length > 1 ? new NLogger("example", 7, "DEBUG,INFO", true, args[1], "Logs") : new NLogger("example", 7, "DEBUG,INFO");
             nlogger.Info("dispatched", "Outbound");
         }
     }

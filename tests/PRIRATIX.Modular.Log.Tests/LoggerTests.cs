@@ -161,7 +161,7 @@ namespace PRIRATIX.Modular.Log.Tests
                 var logger = new Logger();
                 logger.Info("second start");
                 Assert.NotNull(logger.InitPlcLog("dev1", new List<string> { "a" }));
-                Assert.Single(logger.GetLog("dev1").Where(x => x.flag == 1));
+                Assert.Single(logger.GetLog("dev1"), x => x.flag == 1);
             }
             finally
             {
