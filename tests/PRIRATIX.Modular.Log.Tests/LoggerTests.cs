@@ -17,9 +17,14 @@ namespace PRIRATIX.Modular.Log.Tests
         private readonly string _dir = Directory.CreateTempSubdirectory("log").FullName;
         private string Db => Path.Combine(_dir, "app.db");
 
+        private SQLiteConnection Connect()
+        {
+            return new SQLiteConnection("Data Source=" + Db);
+        }
+
         private T Read<T>(string sql)
         {
-            using (var connection = new SQLiteConnection("Data Source=" + Db))
+            using (var connection = Connect())
             {
                 return connection.ExecuteScalar<T>(sql);
             }
@@ -57,7 +62,7 @@ namespace PRIRATIX.Modular.Log.Tests
 
         private dynamic ReadRow(string table)
         {
-            using (var connection = new SQLiteConnection("Data Source=" + Db))
+            using (var connection = Connect())
             {
                 return connection.QuerySingle("SELECT * FROM " + table);
             }
@@ -87,9 +92,10 @@ namespace PRIRATIX.Modular.Log.Tests
             var error = ReadRow("[Demo.Error]");
             Assert.Equal((4, "Store", "failed", "{ \"bin\" : \"A1\" }"), ((int)error.logLevel, error.logicTitle, error.logContent, error.logData));
         }
-            private void Execute(string sql)
+
+        private void Execute(string sql)
         {
-            using (var connection = new SQLiteConnection("Data Source=" + Db))
+            using (var connection = Connect())
             {
                 connection.Execute(sql);
             }
@@ -149,7 +155,8 @@ namespace PRIRATIX.Modular.Log.Tests
             Assert.Null(logger.Query<dynamic>(Db, "[Demo.Missing]", new DynamicParameters(), 1, 10));
             Assert.Equal(1, Read<int>("SELECT COUNT(1) FROM [Demo.Error]"));
         }
-            [Fact]
+
+        [Fact]
         public void DefaultLoggerStartsAgainOnItsOwnDatabase()
         {
             var cwd = Directory.GetCurrentDirectory();

@@ -40,7 +40,8 @@ namespace PRIRATIX.Modular.Log.Tests
             Assert.StartsWith("wcs|Warn|5|Pick|short||{ \"data\" : \"d\" }||||", _memory.Logs[2]);
             Assert.Equal("wcs|Debug|L3|Pick|picking|t||||" + site, _memory.Logs[3]);
         }
-            [Fact]
+
+        [Fact]
         public void LoggerAndNLoggerServeTheSameInterfaceCalls()
         {
             var db = Path.Combine(Directory.CreateTempSubdirectory("log").FullName, "app.db");
