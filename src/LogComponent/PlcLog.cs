@@ -106,6 +106,7 @@ namespace PRIRATIX.Modular.Log
                     catch (Exception ex)
                     {
                         transaction.Rollback();
+                        return null;
                     }
                 }
 
@@ -202,11 +203,13 @@ namespace PRIRATIX.Modular.Log
                     catch (Exception ex)
                     {
                         transaction.Rollback();
+                        throw;
                     }
                 }
             }
             catch (Exception ex)
             {
+                throw;
             }
         }
         public List<PlcLog> GetLog(string device)

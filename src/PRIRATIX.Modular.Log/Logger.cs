@@ -580,6 +580,7 @@ values (@logTime,@logApp,@logRow,@logLevel,@logicTitle,@logicNo,@logContent,@log
                     {
                         transaction.Rollback();
                         Error("初始化PLC变更异常1:" + ex1.Message);
+                        return null;
                     }
                 }
                 return path;
@@ -916,7 +917,7 @@ values (@logTime,@logApp,@logRow,@logLevel,@logicTitle,@logicNo,@logContent,@log
             int logicNo = 0;
             string logContent = info.Message;
             string logData = info.Datas?.ToJson();
-            Debug(logLevel, logicTitle, logicNo, logContent, logData, info.SkipFrames);
+            Debug(logLevel, logicTitle, logicNo, logContent, logData, info.SkipFrames + 1);
         }
 
         public void Debug(string message, string title = null, string logicNo = null, string category = null, string user = null, List<string> tags = null, Dictionary<string, object> data = null, DateTime? start = null, DateTime? end = null, double? timespan = null,int skip=1)
@@ -926,7 +927,7 @@ values (@logTime,@logApp,@logRow,@logLevel,@logicTitle,@logicNo,@logContent,@log
             int logicNoInt = 0;
             string logContent = message;
             string logData = data?.ToJson();
-            Debug(logLevel, logicTitle, logicNoInt, logContent, logData, skip);
+            Debug(logLevel, logicTitle, logicNoInt, logContent, logData, skip + 1);
         }
 
        
@@ -937,7 +938,7 @@ values (@logTime,@logApp,@logRow,@logLevel,@logicTitle,@logicNo,@logContent,@log
             int logicNo = 0;
             string logContent = info.Message;
             string logData = info.Datas?.ToJson();
-            Info(logLevel, logicTitle, logicNo, logContent, logData, info.SkipFrames);
+            Info(logLevel, logicTitle, logicNo, logContent, logData, info.SkipFrames + 1);
         }
 
         public void Info(string message, string title = null, string logicNo = null, string category = null, string user = null,
@@ -949,7 +950,7 @@ values (@logTime,@logApp,@logRow,@logLevel,@logicTitle,@logicNo,@logContent,@log
             int logicNoInt = 0;
             string logContent = message;
             string logData = data?.ToJson();
-            Info(logLevel, logicTitle, logicNoInt, logContent, logData, skip);
+            Info(logLevel, logicTitle, logicNoInt, logContent, logData, skip + 1);
         }
 
 
@@ -960,7 +961,7 @@ values (@logTime,@logApp,@logRow,@logLevel,@logicTitle,@logicNo,@logContent,@log
             int logicNo = 0;
             string logContent = info.Message;
             string logData = info.Datas?.ToJson();
-            Warn(logLevel, logicTitle, logicNo, logContent, logData, info.SkipFrames);
+            Warn(logLevel, logicTitle, logicNo, logContent, logData, info.SkipFrames + 1);
         }
 
         public void Warn(string message, string title = null, string logicNo = null, string category = null, string user = null, List<string> tags = null, Dictionary<string, object> data = null, DateTime? start = null, DateTime? end = null, double? timespan = null, int skip = 1)
@@ -970,7 +971,7 @@ values (@logTime,@logApp,@logRow,@logLevel,@logicTitle,@logicNo,@logContent,@log
             int logicNoInt = 0;
             string logContent = message;
             string logData = data?.ToJson();
-            Warn(logLevel, logicTitle, logicNoInt, logContent, logData, skip);
+            Warn(logLevel, logicTitle, logicNoInt, logContent, logData, skip + 1);
         }
 
      
@@ -981,7 +982,7 @@ values (@logTime,@logApp,@logRow,@logLevel,@logicTitle,@logicNo,@logContent,@log
             int logicNo = 0;
             string logContent = info.Message;
             string logData = info.Datas?.ToJson();
-            Error(logLevel, logicTitle, logicNo, logContent, logData, info.SkipFrames);
+            Error(logLevel, logicTitle, logicNo, logContent, logData, info.SkipFrames + 1);
         }
 
         public void Error(string message, Exception ex = null, string title = null, string logicNo = null, string category = null, string user = null, List<string> tags = null, Dictionary<string, object> data = null, DateTime? start = null, DateTime? end = null, double? timespan = null, int skip = 1)
@@ -989,9 +990,9 @@ values (@logTime,@logApp,@logRow,@logLevel,@logicTitle,@logicNo,@logContent,@log
             int logLevel = 4;
             string logicTitle = title;
             int logicNoInt = 0;
-            string logContent = message;
+            string logContent = ex == null ? message : message + "\r\n" + ex;
             string logData = data?.ToJson();
-            Error(logLevel, logicTitle, logicNoInt, logContent, logData, skip);
+            Error(logLevel, logicTitle, logicNoInt, logContent, logData, skip + 1);
         }
     }
 

@@ -87,10 +87,11 @@ namespace PRIRATIX.Modular.Log.Tests
             logger.Warn(info);
             logger.Error("failed", new Exception("x"), "Store", data: new Dictionary<string, object> { { "bin", "A1" } });
 
+            var site = GetType().FullName + "." + nameof(LogInfoAndNamedFormsWriteLevelTitleContentAndJsonData);
             var warn = ReadRow("[Demo.Warning]");
-            Assert.Equal((3, "Pick", "step done", "{ \"qty\" : 3 }"), ((int)warn.logLevel, warn.logicTitle, warn.logContent, warn.logData));
+            Assert.Equal((3, "Pick", "step done", "{ \"qty\" : 3 }", site), ((int)warn.logLevel, warn.logicTitle, warn.logContent, warn.logData, warn.logApp));
             var error = ReadRow("[Demo.Error]");
-            Assert.Equal((4, "Store", "failed", "{ \"bin\" : \"A1\" }"), ((int)error.logLevel, error.logicTitle, error.logContent, error.logData));
+            Assert.Equal((4, "Store", "failed\r\nSystem.Exception: x", "{ \"bin\" : \"A1\" }", site), ((int)error.logLevel, error.logicTitle, error.logContent, error.logData, error.logApp));
         }
 
         private void Execute(string sql)

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SQLite;
 using System.IO;
 using System.Linq;
+using Dapper;
 using Xunit;
 
 namespace PRIRATIX.Modular.Log.Tests
@@ -10,8 +12,14 @@ namespace PRIRATIX.Modular.Log.Tests
     {
         private readonly string _dir = Directory.CreateTempSubdirectory("plc").FullName;
 
-        private static void AssertRingOfTenChangesPerTag(Func<string, List<string>, string> init, Action<string, string, string, string> add, Func<string, List<PlcLog>> get)
+        private static void AssertRingOfTenChangesPerTag(string plcDir, Func<string, List<string>, string> init, Action<string, string, string, string> add, Func<string, List<PlcLog>> get)
         {
+            using (var connection = new SQLiteConnection("Data Source=" + Path.Combine(plcDir, "other.db")))
+            {
+                connection.Execute("CREATE TABLE plc_logs (tag_id TEXT)");
+            }
+            Assert.Null(init("other", new List<string> { "a" }));
+
             init("dev1", new List<string> { "a", "b" });
             Assert.Equal(20, get("dev1").Count);
 
@@ -33,7 +41,8 @@ namespace PRIRATIX.Modular.Log.Tests
         public void PlcLogHelperKeepsARingOfTenChangesPerTag()
         {
             var helper = new PlcLogHelper(Path.Combine(_dir, "plc"));
-            AssertRingOfTenChangesPerTag(helper.InitPlcLog, helper.AddLog, helper.GetLog);
+            AssertRingOfTenChangesPerTag(helper._plcDir, helper.InitPlcLog, helper.AddLog, helper.GetLog);
+            Assert.ThrowsAny<SQLiteException>(() => helper.AddLog("new", "a", "0", "1"));
             Assert.True(File.Exists(Path.Combine(_dir, "plc", "dev1.db")));
         }
 
@@ -41,7 +50,7 @@ namespace PRIRATIX.Modular.Log.Tests
         public void LoggerKeepsARingOfTenChangesPerTagBesideItsDatabase()
         {
             var logger = new Logger(Path.Combine(_dir, "app.db"), "Demo", 30, 3, true, true, true, true);
-            AssertRingOfTenChangesPerTag(logger.InitPlcLog, logger.AddLog, logger.GetLog);
+            AssertRingOfTenChangesPerTag(logger._plcDir, logger.InitPlcLog, logger.AddLog, logger.GetLog);
             Assert.True(File.Exists(Path.Combine(_dir, "Demo_PLC", "dev1.db")));
         }
     }
