@@ -74,7 +74,7 @@ namespace PRIRATIX.Modular.Log
                             {
                                 connection.Execute("DELETE FROM plc_logs WHERE tag_id IN @dbList", new { dbList });
                             }
-                            var taglist= connection.Query<(string tagid,int position, int flag)>($"SELECT tag_id,position,flag FROM plc_logs").ToList();
+                            var taglist= connection.Query<(string tagid,int position, int flag)>("SELECT tag_id,position,flag FROM plc_logs").ToList();
                             List<PlcLog> plogs= new List<PlcLog>();
                             foreach (var p in plist)
                             {
@@ -98,7 +98,7 @@ namespace PRIRATIX.Modular.Log
                             }
                             if (plogs.Any())
                             {
-                                connection.Execute($"INSERT INTO plc_logs (tag_id, position,old_value,new_value,timestamp,timespan,next,flag) VALUES (@tag_id,@position,@old_value,@new_value,@timestamp,@timespan,@next,@flag);", plogs);
+                                connection.Execute("INSERT INTO plc_logs (tag_id, position,old_value,new_value,timestamp,timespan,next,flag) VALUES (@tag_id,@position,@old_value,@new_value,@timestamp,@timespan,@next,@flag);", plogs);
                             }
                         }
                         transaction.Commit();
@@ -134,10 +134,10 @@ namespace PRIRATIX.Modular.Log
                         var result = connection.Query<PlcLog>("SELECT tag_id, position,old_value,new_value,timestamp,timespan,next,flag FROM plc_logs WHERE tag_id=@tag ORDER BY position", new { tag });
                         if (!result.Any())
                         {
-                            List<PlcLog> _list = new List<PlcLog>();
+                            List<PlcLog> list = new List<PlcLog>();
                             for (int i = 0; i < length; i++)
                             {
-                                _list.Add(new PlcLog
+                                list.Add(new PlcLog
                                 {
                                     tag_id = tag,
                                     position = i,
@@ -149,11 +149,11 @@ namespace PRIRATIX.Modular.Log
                                     flag = i == 0 ? 1 : 0
                                 });
                             }
-                            connection.Execute($"INSERT INTO plc_logs (tag_id, position,old_value,new_value,timestamp,timespan,next,flag) VALUES (@tag_id,@position,@old_value,@new_value,@timestamp,@timespan,@next,@flag);", _list);
+                            connection.Execute("INSERT INTO plc_logs (tag_id, position,old_value,new_value,timestamp,timespan,next,flag) VALUES (@tag_id,@position,@old_value,@new_value,@timestamp,@timespan,@next,@flag);", list);
                         }
                         else
                         {
-                            var latest = result.ToList().FirstOrDefault(x => x.flag == 1);
+                            var latest = result.FirstOrDefault(x => x.flag == 1);
                             if (latest == null)
                             {
                                 latest = result.OrderByDescending(x => x.timestamp).ThenBy(x=>x.position).FirstOrDefault();
@@ -170,7 +170,7 @@ namespace PRIRATIX.Modular.Log
                                 }
                                 else
                                 {
-                                    var newN = new PlcLog
+                                    var newLog = new PlcLog
                                     {
                                         tag_id = tag,
                                         position = index,
@@ -181,13 +181,13 @@ namespace PRIRATIX.Modular.Log
                                         next = (index + 1) % length,
                                         flag = 1,
                                     };
-                                    connection.Execute($"INSERT INTO plc_logs (tag_id, position,old_value,new_value,timestamp,timespan,next,flag) VALUES (@tag_id,@position,@old_value,@new_value,@timestamp,@timespan,@next,@flag);", newN);
+                                    connection.Execute("INSERT INTO plc_logs (tag_id, position,old_value,new_value,timestamp,timespan,next,flag) VALUES (@tag_id,@position,@old_value,@new_value,@timestamp,@timespan,@next,@flag);", newLog);
                                 }
 
                             }
                             if (next != null)
                             {
-                                connection.Execute($"UPDATE plc_logs SET flag={1},old_value=@oldValue,new_value=@newValue,timestamp=@timestamp,timespan=@timespan WHERE tag_id=@tag AND position={next.position}",
+                                connection.Execute($"UPDATE plc_logs SET flag=1,old_value=@oldValue,new_value=@newValue,timestamp=@timestamp,timespan=@timespan WHERE tag_id=@tag AND position={next.position}",
                                     new
                                     {
                                         oldValue,
@@ -218,11 +218,10 @@ namespace PRIRATIX.Modular.Log
             {
                 var dbPath = Path.Combine(_plcDir, device);
                 var connectionString = $"Data Source={dbPath}.db;Version=3;Cache=Shared";
-                var timestamp = DateTime.Now;
                 using (var connection = new SQLiteConnection(connectionString))
                 {
                     connection.Open();
-                    var result= connection.Query<PlcLog>($"SELECT tag_id, position,old_value,new_value,timestamp,timespan,next,flag FROM plc_logs ORDER BY tag_id,position");
+                    var result= connection.Query<PlcLog>("SELECT tag_id, position,old_value,new_value,timestamp,timespan,next,flag FROM plc_logs ORDER BY tag_id,position");
                     return result.ToList();
                 }
             }catch(Exception ex)
