@@ -103,7 +103,7 @@ namespace PRIRATIX.Modular.Log
             }
             catch (Exception ex)
             {
-                _log.Error("LogDB Init Error:" + ex.Message.ToString());
+                _log.Error("LogDB Init Error:" + ex.Message);
             }
         }
 
@@ -463,7 +463,7 @@ values (@logTime,@logApp,@logRow,@logLevel,@logicTitle,@logicNo,@logContent,@log
             }
             catch (Exception ex)
             {
-                _log.Error("LogDB Command Error:" + ex.Message.ToString());
+                _log.Error("LogDB Command Error:" + ex.Message);
             }
         }
 
@@ -488,7 +488,7 @@ values (@logTime,@logApp,@logRow,@logLevel,@logicTitle,@logicNo,@logContent,@log
                     }
                     catch (Exception ex)
                     {
-                        _log.Error("LogDB delete Error:" + ex.Message.ToString());
+                        _log.Error("LogDB delete Error:" + ex.Message);
                     }
                     Thread.Sleep(600000);
                 }
@@ -512,7 +512,7 @@ values (@logTime,@logApp,@logRow,@logLevel,@logicTitle,@logicNo,@logContent,@log
                     }
                     catch (Exception ex)
                     {
-                        _log.Error("LogDB delete Error:" + ex.Message.ToString());
+                        _log.Error("LogDB delete Error:" + ex.Message);
                     }
                     Thread.Sleep(600000);
                 }
@@ -633,7 +633,7 @@ values (@logTime,@logApp,@logRow,@logLevel,@logicTitle,@logicNo,@logContent,@log
                         }
                         else
                         {
-                            var latest = logs.ToList().FirstOrDefault(x => x.flag == 1);
+                            var latest = logs.FirstOrDefault(x => x.flag == 1);
                             if (latest == null)
                             {
                                 latest = logs.OrderByDescending(x => x.timestamp).ThenBy(x => x.position).FirstOrDefault();
@@ -702,7 +702,6 @@ values (@logTime,@logApp,@logRow,@logLevel,@logicTitle,@logicNo,@logContent,@log
             {
                 var path = Path.Combine(_plcDir, device);
                 string connectionString = "Data Source=" + path + ".db;Version=3;Cache=Shared";
-                DateTime time = DateTime.Now;
                 using (var connection = new System.Data.SQLite.SQLiteConnection(connectionString))
                 {
                     connection.Open();
@@ -812,7 +811,7 @@ values (@logTime,@logApp,@logRow,@logLevel,@logicTitle,@logicNo,@logContent,@log
                     }
                     else
                     {
-                        var latest = logs.ToList().FirstOrDefault(x => x.flag == 1);
+                        var latest = logs.FirstOrDefault(x => x.flag == 1);
                         if (latest == null)
                         {
                             latest = logs.OrderByDescending(x => x.timestamp).ThenBy(x => x.position).FirstOrDefault();
@@ -912,87 +911,47 @@ values (@logTime,@logApp,@logRow,@logLevel,@logicTitle,@logicNo,@logContent,@log
 
         public void Debug(LogInfo info)
         {
-            int logLevel = 1;
-            string logicTitle = info.Title;
-            int logicNo = 0;
-            string logContent = info.Message;
-            string logData = info.Datas?.ToJson();
-            Debug(logLevel, logicTitle, logicNo, logContent, logData, info.SkipFrames + 1);
+            Debug(1, info.Title, 0, info.Message, info.Datas?.ToJson(), info.SkipFrames + 1);
         }
 
         public void Debug(string message, string title = null, string logicNo = null, string category = null, string user = null, List<string> tags = null, Dictionary<string, object> data = null, DateTime? start = null, DateTime? end = null, double? timespan = null,int skip=1)
         {
-            int logLevel = 1;
-            string logicTitle = title;
-            int logicNoInt = 0;
-            string logContent = message;
-            string logData = data?.ToJson();
-            Debug(logLevel, logicTitle, logicNoInt, logContent, logData, skip + 1);
+            Debug(1, title, 0, message, data?.ToJson(), skip + 1);
         }
 
        
         public void Info(LogInfo info)
         {
-            int logLevel = 2;
-            string logicTitle = info.Title;
-            int logicNo = 0;
-            string logContent = info.Message;
-            string logData = info.Datas?.ToJson();
-            Info(logLevel, logicTitle, logicNo, logContent, logData, info.SkipFrames + 1);
+            Info(2, info.Title, 0, info.Message, info.Datas?.ToJson(), info.SkipFrames + 1);
         }
 
         public void Info(string message, string title = null, string logicNo = null, string category = null, string user = null,
             List<string> tags = null, Dictionary<string, object> data = null,
             DateTime? start = null, DateTime? end = null, double? timespan = null, int skip = 1)
         {
-            int logLevel = 2;
-            string logicTitle = title;
-            int logicNoInt = 0;
-            string logContent = message;
-            string logData = data?.ToJson();
-            Info(logLevel, logicTitle, logicNoInt, logContent, logData, skip + 1);
+            Info(2, title, 0, message, data?.ToJson(), skip + 1);
         }
 
 
         public void Warn(LogInfo info)
         {
-            int logLevel = 3;
-            string logicTitle = info.Title;
-            int logicNo = 0;
-            string logContent = info.Message;
-            string logData = info.Datas?.ToJson();
-            Warn(logLevel, logicTitle, logicNo, logContent, logData, info.SkipFrames + 1);
+            Warn(3, info.Title, 0, info.Message, info.Datas?.ToJson(), info.SkipFrames + 1);
         }
 
         public void Warn(string message, string title = null, string logicNo = null, string category = null, string user = null, List<string> tags = null, Dictionary<string, object> data = null, DateTime? start = null, DateTime? end = null, double? timespan = null, int skip = 1)
         {
-            int logLevel = 3;
-            string logicTitle = title;
-            int logicNoInt = 0;
-            string logContent = message;
-            string logData = data?.ToJson();
-            Warn(logLevel, logicTitle, logicNoInt, logContent, logData, skip + 1);
+            Warn(3, title, 0, message, data?.ToJson(), skip + 1);
         }
 
      
         public void Error(LogInfo info)
         {
-            int logLevel = 4;
-            string logicTitle = info.Title;
-            int logicNo = 0;
-            string logContent = info.Message;
-            string logData = info.Datas?.ToJson();
-            Error(logLevel, logicTitle, logicNo, logContent, logData, info.SkipFrames + 1);
+            Error(4, info.Title, 0, info.Message, info.Datas?.ToJson(), info.SkipFrames + 1);
         }
 
         public void Error(string message, Exception ex = null, string title = null, string logicNo = null, string category = null, string user = null, List<string> tags = null, Dictionary<string, object> data = null, DateTime? start = null, DateTime? end = null, double? timespan = null, int skip = 1)
         {
-            int logLevel = 4;
-            string logicTitle = title;
-            int logicNoInt = 0;
-            string logContent = ex == null ? message : message + "\r\n" + ex;
-            string logData = data?.ToJson();
-            Error(logLevel, logicTitle, logicNoInt, logContent, logData, skip + 1);
+            Error(4, title, 0, ex == null ? message : message + "\r\n" + ex, data?.ToJson(), skip + 1);
         }
     }
 
