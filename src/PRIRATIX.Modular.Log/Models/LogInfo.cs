@@ -75,7 +75,7 @@ namespace PRIRATIX.Modular.Log
         {
             get
             {
-                return (autoTimeSpan == true ? double.Parse((EndTime - StartTime).TotalSeconds.ToString("0.000")) : _timespan);
+                return autoTimeSpan ? double.Parse((EndTime - StartTime).TotalSeconds.ToString("0.000")) : _timespan;
             }
             private set
             {

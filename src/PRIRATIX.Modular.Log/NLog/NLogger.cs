@@ -370,7 +370,7 @@ namespace PRIRATIX.Modular.Log
             }
         }
 
-        #region ILog
+        #region ILogger
 
         #region DEBUG
 
